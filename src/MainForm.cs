@@ -150,11 +150,12 @@ namespace EasyAudioToggle
                     currentDevice = "No default device";
                     LogEvent("No default audio device found", EventLogEntryType.Warning);
                 }
-                else if (currentDevice.Length > 50) // Truncate long names
+                else if (currentDevice.Length > 47) // Truncate long names
                 {
-                    // Keeps the name to 50 characters: a 60-character name becomes its first 47
+                    // NotifyIcon.Text must stay under 64 characters, so the name is kept to 47
+                    // after the 16-character prefix: a 60-character name becomes its first 44
                     // characters plus three dots.
-                    currentDevice = currentDevice.Substring(0, 47) + "...";
+                    currentDevice = currentDevice.Substring(0, 44) + "...";
                 }
                 _trayIcon.Text = $"Current Device: {currentDevice}";
             }
