@@ -79,7 +79,7 @@ namespace AudioSwitcher.AudioApi.CoreAudio
             {
                 var lines = File.ReadAllLines(_path)
                     .Select(l => l.TrimStart('*'))
-                    .Select(l => l.Split('|')[0].Trim() == device.Id.ToString() ? "*" + l : l);
+                    .Select(l => Guid.TryParse(l.Split('|')[0].Trim(), out var id) && id == device.Id ? "*" + l : l);
                 File.WriteAllLines(_path, lines);
             }
             Read();
