@@ -105,7 +105,8 @@ namespace AudioSwitcher.AudioApi.CoreAudio
                 foreach (var line in File.ReadAllLines(_path))
                 {
                     var parts = line.Split(new[] { '|' }, 3);
-                    if (parts.Length < 3 || !Guid.TryParse(parts[0].TrimStart('*').Trim(), out var id))
+                    if (parts.Length < 3 || !Guid.TryParse(parts[0].TrimStart('*').Trim(), out var id)
+                        || !Enum.TryParse(parts[1].Trim(), true, out DeviceState state))
                     {
                         continue;
                     }
@@ -113,7 +114,7 @@ namespace AudioSwitcher.AudioApi.CoreAudio
                     {
                         device = _devices[id] = new CoreAudioDevice(this, id);
                     }
-                    device.State = (DeviceState)Enum.Parse(typeof(DeviceState), parts[1].Trim(), true);
+                    device.State = state;
                     device.Name = parts[2].Trim();
                     if (parts[0].StartsWith("*"))
                     {
