@@ -295,8 +295,11 @@ namespace EasyAudioToggle
                     workingArea.Bottom - _settingsForm.Height - 50
                 );
                 _settingsForm.FormClosed += (s, ev) => _settingsForm = null;
-                // ShowDialog returns only after the window closes.
-                _settingsForm.ShowDialog();
+                // ShowDialog returns only after the window closes; the window is then disposed.
+                using (_settingsForm)
+                {
+                    _settingsForm.ShowDialog();
+                }
             }
             else
             {

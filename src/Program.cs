@@ -98,7 +98,9 @@ namespace EasyAudioToggle
                 .SetBasePath(settingsDirectory)
                 .AddJsonFile(Path.GetFileName(settingsPath), optional: false, reloadOnChange: true);
             // A new configuration root is built instead of waiting for the file watcher, so the
-            // new values are visible as soon as this returns.
+            // new values are visible as soon as this returns. The old root is disposed first, which
+            // stops its file watcher.
+            (Configuration as IDisposable)?.Dispose();
             Configuration = builder.Build();
 
             // Update startup
