@@ -13,7 +13,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
 using Microsoft.Extensions.Configuration;
-using EasyAudioToggle;
 using System.Diagnostics;
 using System.Reactive.Linq;
 

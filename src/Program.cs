@@ -11,7 +11,6 @@ using System.Collections.Generic;
 using System.Windows.Forms;
 using Microsoft.Extensions.Configuration;
 using System.IO;
-using EasyAudioToggle;
 
 namespace EasyAudioToggle
 {

@@ -12,7 +12,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
 using Microsoft.Extensions.Configuration;
-using EasyAudioToggle;
 
 namespace EasyAudioToggle
 {
