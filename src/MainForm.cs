@@ -359,9 +359,9 @@ namespace EasyAudioToggle
                                 "Click Save or Press the Enter key to save your changes.\n\n" +
                                 "\nCopyright © 2025 Alex Morgan. All rights reserved.";
             var iconLevel = isFirstRun ? MessageBoxIcon.Warning : MessageBoxIcon.Information;
-            string Title = $"Easy Audio Toggle: {(isFirstRun ? subTitle : "Help")}";
+            string title = $"Easy Audio Toggle: {(isFirstRun ? subTitle : "Help")}";
 
-            MessageBox.Show(helpText, Title, MessageBoxButtons.OK, iconLevel);
+            MessageBox.Show(helpText, title, MessageBoxButtons.OK, iconLevel);
         }
     }
 }

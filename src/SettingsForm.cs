@@ -81,7 +81,7 @@ namespace EasyAudioToggle
             // beside the checkbox and Save.
             int xstartLabels = 155;
 
-            var _lblStartup = new Label
+            var lblSupport = new Label
             {
                 Text = "Find this app useful?\nWant to support the project?",
                 Left = xstartLabels,
@@ -117,7 +117,7 @@ namespace EasyAudioToggle
             // Pressing Enter anywhere in the form presses Save.
             this.AcceptButton = _btnSave;
 
-            var _btnCoffee = new Button
+            var btnCoffee = new Button
             {
                 Text = "Buy me a Coffee",
                 Left = xstartLabels,
@@ -126,7 +126,7 @@ namespace EasyAudioToggle
             };
             string url = "https://buymeacoffee.com/alexmorgan";
             // Opens the link through the shell, so the default browser handles it.
-            _btnCoffee.Click += (s, e) =>
+            btnCoffee.Click += (s, e) =>
             {
                 System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
                 {
@@ -137,16 +137,16 @@ namespace EasyAudioToggle
 
             Text = "Select Your Audio Devices";
             
-            int sizeWindow = 75;
+            int windowExtraHeight = 75;
             // marginY ends at 130 after the last row, giving a window of 345 by 205 pixels.
-            Size = new System.Drawing.Size(345, marginY + sizeWindow);
+            Size = new System.Drawing.Size(345, marginY + windowExtraHeight);
             Icon = System.Drawing.Icon.ExtractAssociatedIcon(Application.ExecutablePath);
             Controls.Add(_comboDeviceA);
             Controls.Add(_comboDeviceB);
             Controls.Add(_btnHelp);
             Controls.Add(_chkStartup);
-            Controls.Add(_lblStartup);
-            Controls.Add(_btnCoffee);
+            Controls.Add(lblSupport);
+            Controls.Add(btnCoffee);
             Controls.Add(_btnSave);
         }
 
